@@ -502,6 +502,7 @@ namespace WindowCanvasScaler
             private string _toast = "";
             private float _toastUntil = 0f;
             private GUIStyle? _toastStyle;
+            private int _keysReadFrame = -1;
 
             private void OnEnable()
             {
@@ -618,8 +619,13 @@ namespace WindowCanvasScaler
                     }
                 }
 
+                // GetKeyDown stays true for the whole frame and Tick can run twice in it (Update and
+                // the timer), so keys are read in the first Tick of a frame only.
+                bool keysUnread = _keysReadFrame != Time.frameCount;
+                _keysReadFrame = Time.frameCount;
+
                 // --- Toggle on press ---
-                if (Input.GetKeyDown(plugin._keyToggle))
+                if (keysUnread && Input.GetKeyDown(plugin._keyToggle))
                 {
                     // Saving here writes the file, which fires the watcher. The next tick then
                     // reloads with the enabled state already matching, so only the full reapply
@@ -646,7 +652,7 @@ namespace WindowCanvasScaler
                 // --- Scale nudge (no tick-time spam) ---
                 const float Step = 0.05f; // 5% per press
 
-                if (Input.GetKeyDown(plugin._keyUp))
+                if (keysUnread && Input.GetKeyDown(plugin._keyUp))
                 {
                     // Snaps to a 0.05 grid after stepping, so float drift never piles up. Example:
                     // 1.00 + 0.05 gives 1.05, times 20 is 21, rounded is 21, divided by 20 is
@@ -668,7 +674,7 @@ namespace WindowCanvasScaler
                     }
                 }
 
-                if (Input.GetKeyDown(plugin._keyDown))
+                if (keysUnread && Input.GetKeyDown(plugin._keyDown))
                 {
                     // Same 0.05 grid snap as scale-up. Example: 0.12 - 0.05 = 0.07, times 20 is
                     // 1.4, rounded is 1, giving 0.05, which the clamp lifts to 0.1.
