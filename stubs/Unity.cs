@@ -209,7 +209,7 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
+        public static int width { get; } = 1920;
     }
 
     public static class Mathf
