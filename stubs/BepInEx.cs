@@ -78,7 +78,7 @@ namespace BepInEx.Configuration
     {
         private readonly string _path;
         private readonly List<ConfigEntryBase> _entries = new();
-        // Values last read from the file, so a later Bind takes what the user set.
+        // Values read from the file at start, so Bind takes what the user set.
         private readonly Dictionary<(string, string), string> _fileValues;
 
         public ConfigFile(string configPath)
@@ -129,12 +129,9 @@ namespace BepInEx.Configuration
 
         public void Reload()
         {
+            // Not saved, or the rewrite would fire the plugin's watcher again.
             foreach (var kv in ReadFile())
-            {
-                _fileValues[kv.Key] = kv.Value;
-                // Not saved, or the rewrite would fire the plugin's watcher again.
                 _entries.FirstOrDefault(e => (e.Section, e.Key) == kv.Key)?.SetText(kv.Value, save: false);
-            }
         }
 
         private Dictionary<(string, string), string> ReadFile()
