@@ -313,7 +313,9 @@ namespace WindowCanvasScaler
                 // not counted as reverted.
                 if (!orig.existed && cs != null)
                 {
-                    UnityEngine.Object.Destroy(cs);  // IL2CPP-safe
+                    // Destroy would wait for the frame's end, and a rescan in this tick would
+                    // configure the doomed scaler and mark the canvas done.
+                    UnityEngine.Object.DestroyImmediate(cs);
                     reverted++;
                 }
                 else if (orig.existed && cs != null)

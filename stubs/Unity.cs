@@ -19,6 +19,8 @@ namespace UnityEngine
         private static int _lastId;
         // Every live object, in creation order; a destroyed one leaves it.
         internal static readonly List<Object> Live = new();
+        // Destroy waits for the end of the frame, as in Unity.
+        internal static readonly List<Object> Pending = new();
         private readonly int _id = ++_lastId;
         private bool _destroyed;
 
@@ -33,6 +35,11 @@ namespace UnityEngine
         public int GetInstanceID() => _id;
 
         public static void Destroy(Object obj)
+        {
+            if (obj != null && !Pending.Contains(obj)) Pending.Add(obj);
+        }
+
+        public static void DestroyImmediate(Object obj)
         {
             if (obj == null) return;
             obj.OnDestroying();
@@ -87,7 +94,7 @@ namespace UnityEngine
 
         internal override void OnDestroying()
         {
-            foreach (var component in _components.ToArray()) Destroy(component);
+            foreach (var component in _components.ToArray()) DestroyImmediate(component);
         }
     }
 
@@ -165,7 +172,10 @@ namespace UnityEngine
         /// <summary>The key is down in the next frame.</summary>
         public static void Press(KeyCode key) => _pressed.Add(key);
 
-        /// <summary>One frame: the due timers, then Update, then OnGUI of every live behaviour.</summary>
+        /// <summary>
+        /// One frame: the due timers, then Update, then OnGUI of every live behaviour, then the
+        /// objects destroyed in it go.
+        /// </summary>
         public static void Frame(float seconds = FrameSeconds)
         {
             Time.unscaledTime += seconds;
@@ -178,6 +188,8 @@ namespace UnityEngine
             foreach (var b in Behaviours()) b.RunDueInvocations();
             foreach (var b in Behaviours()) b.Send("Update");
             foreach (var b in Behaviours()) b.Send("OnGUI");
+            foreach (var o in Object.Pending.ToArray()) Object.DestroyImmediate(o);
+            Object.Pending.Clear();
         }
 
         /// <summary>Frames of FrameSeconds for that much game time, without waiting.</summary>
@@ -345,7 +357,7 @@ namespace UnityEngine.SceneManagement
             if (!_buildList.Contains(sceneName)) _buildList.Add(sceneName);
             _active = new Scene(sceneName, _buildList.IndexOf(sceneName), ++_lastHandle);
             foreach (var go in Object.Live.OfType<GameObject>().Where(g => g.scene.handle == old.handle).ToArray())
-                Object.Destroy(go);
+                Object.DestroyImmediate(go);
         }
     }
 }

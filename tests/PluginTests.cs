@@ -34,7 +34,7 @@ namespace WindowCanvasScaler.Tests
         private static void CleanWorld()
         {
             SceneManager.LoadScene("Main");
-            foreach (var o in Resources.FindObjectsOfTypeAll<UnityEngine.Object>()) UnityEngine.Object.Destroy(o);
+            foreach (var o in Resources.FindObjectsOfTypeAll<UnityEngine.Object>()) UnityEngine.Object.DestroyImmediate(o);
         }
 
         // As BepInEx does, with the .cfg that the user left, if any.
