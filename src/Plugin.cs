@@ -168,9 +168,9 @@ namespace WindowCanvasScaler
             Info($"Shadows of Doubt UI Scaler loaded.");
             DumpConfig();
 
-            var si = SceneManager.GetActiveScene();
-            _lastSceneName = si.name ?? string.Empty;
-            _lastSceneIndex = si.buildIndex;
+            var scene = SceneManager.GetActiveScene();
+            _lastSceneName = scene.name ?? string.Empty;
+            _lastSceneIndex = scene.buildIndex;
 
             // Initial apply + setup config header + watcher
             SafeRescan();
@@ -535,8 +535,8 @@ namespace WindowCanvasScaler
             private void Heartbeat()
             {
                 if (!CfgLogTicks.Value || Plugin.Instance == null) return;
-                var si = SceneManager.GetActiveScene();
-                Plugin.Instance.Info($"[Tick] scene='{si.name}' buildIndex={si.buildIndex} configured={Plugin.Instance._configuredCanvasIds.Count}");
+                var scene = SceneManager.GetActiveScene();
+                Plugin.Instance.Info($"[Tick] scene='{scene.name}' buildIndex={scene.buildIndex} configured={Plugin.Instance._configuredCanvasIds.Count}");
             }
 
             private void ShowToast(string text, float seconds = 1.5f)
@@ -659,14 +659,14 @@ namespace WindowCanvasScaler
                     // Snaps to a 0.05 grid after stepping, so float drift never piles up. Example:
                     // 1.00 + 0.05 gives 1.05, times 20 is 21, rounded is 21, divided by 20 is
                     // 1.05. The clamp matches the 0.1 to 5 range declared on the config entry.
-                    float cfgNew = Mathf.Clamp(Mathf.Round((CfgUiScale.Value + Step) * 20f) / 20f, 0.1f, 5f);
+                    float newScale = Mathf.Clamp(Mathf.Round((CfgUiScale.Value + Step) * 20f) / 20f, 0.1f, 5f);
                     // At a clamp bound the new value equals the old one, so no save, toast or
                     // reapply happens on repeated presses at 5.0 or 0.1.
-                    if (Math.Abs(cfgNew - CfgUiScale.Value) > 1e-4f)
+                    if (Math.Abs(newScale - CfgUiScale.Value) > 1e-4f)
                     {
-                        CfgUiScale.Value = cfgNew;
+                        CfgUiScale.Value = newScale;
                         plugin.Config.Save(); // BepInEx 6 IL2CPP
-                        ShowToast($"UI Scale: {cfgNew:0.00}x", 1.5f);
+                        ShowToast($"UI Scale: {newScale:0.00}x", 1.5f);
 
                         if (CfgEnabled.Value)
                         {
@@ -680,12 +680,12 @@ namespace WindowCanvasScaler
                 {
                     // Same 0.05 grid snap as scale-up. Example: 0.12 - 0.05 = 0.07, times 20 is
                     // 1.4, rounded is 1, giving 0.05, which the clamp lifts to 0.1.
-                    float cfgNew = Mathf.Clamp(Mathf.Round((CfgUiScale.Value - Step) * 20f) / 20f, 0.1f, 5f);
-                    if (Math.Abs(cfgNew - CfgUiScale.Value) > 1e-4f)
+                    float newScale = Mathf.Clamp(Mathf.Round((CfgUiScale.Value - Step) * 20f) / 20f, 0.1f, 5f);
+                    if (Math.Abs(newScale - CfgUiScale.Value) > 1e-4f)
                     {
-                        CfgUiScale.Value = cfgNew;
+                        CfgUiScale.Value = newScale;
                         plugin.Config.Save(); // BepInEx 6 IL2CPP
-                        ShowToast($"UI Scale: {cfgNew:0.00}x", 1.5f);
+                        ShowToast($"UI Scale: {newScale:0.00}x", 1.5f);
 
                         if (CfgEnabled.Value)
                         {
@@ -700,12 +700,12 @@ namespace WindowCanvasScaler
                 if (!CfgEnabled.Value) return;
 
                 // Scene change check
-                var cfgActive = SceneManager.GetActiveScene();
-                if (cfgActive.buildIndex != plugin._lastSceneIndex || cfgActive.name != plugin._lastSceneName)
+                var activeScene = SceneManager.GetActiveScene();
+                if (activeScene.buildIndex != plugin._lastSceneIndex || activeScene.name != plugin._lastSceneName)
                 {
-                    plugin.Info($"[SceneChange] '{plugin._lastSceneName}' -> '{cfgActive.name}' ({plugin._lastSceneIndex}->{cfgActive.buildIndex})");
-                    plugin._lastSceneName = cfgActive.name ?? string.Empty;
-                    plugin._lastSceneIndex = cfgActive.buildIndex;
+                    plugin.Info($"[SceneChange] '{plugin._lastSceneName}' -> '{activeScene.name}' ({plugin._lastSceneIndex}->{activeScene.buildIndex})");
+                    plugin._lastSceneName = activeScene.name ?? string.Empty;
+                    plugin._lastSceneIndex = activeScene.buildIndex;
 
                     // Canvases in a new scene can reuse tracking, so the configured set is cleared
                     // and reapplied. Original values stay stored per instance ID.
@@ -714,12 +714,12 @@ namespace WindowCanvasScaler
                 }
 
                 // Periodic rescan
-                double cfgNow = Time.unscaledTime * 1000.0;
-                if (cfgNow >= plugin._nextRescanAtMs)
+                double nowMs = Time.unscaledTime * 1000.0;
+                if (nowMs >= plugin._nextRescanAtMs)
                 {
                     // The 250 ms floor repeats the config's lower bound, guarding against a value
                     // set outside it.
-                    plugin._nextRescanAtMs = cfgNow + Math.Max(250, CfgRescanMS.Value);
+                    plugin._nextRescanAtMs = nowMs + Math.Max(250, CfgRescanMS.Value);
                     plugin.SafeRescan();
                 }
             }
