@@ -202,8 +202,7 @@ namespace WindowCanvasScaler
                         if (c.gameObject.scene.handle != scene.handle) continue;
                     }
 
-                    var cName = c.name;
-                    if (!NameAllowed(cName, CfgCanvasIncludeTokens.Value, CfgCanvasExcludeTokens.Value))
+                    if (!NameAllowed(c.name, CfgCanvasIncludeTokens.Value, CfgCanvasExcludeTokens.Value))
                         continue;
 
                     seen++;
@@ -576,7 +575,7 @@ namespace WindowCanvasScaler
                 if (plugin == null) return;
 
                 // --- Config hot-reload ---
-                if (System.Threading.Interlocked.Exchange(ref plugin._cfgReloadRequested, 0) == 1)
+                if (Interlocked.Exchange(ref plugin._cfgReloadRequested, 0) == 1)
                 {
                     plugin.Info("Config file changed on disk; reloading...");
                     try
